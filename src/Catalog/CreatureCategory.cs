@@ -6,6 +6,7 @@ namespace VisualItemSpawner.Catalog
         /// <summary>
         /// The order of these members is used as array indices by CreatureCatalog's category
         /// counts. Reordering them changes the indices but not the array size.
+        /// All is a filter value, not a category a creature can have.
         /// </summary>
         All,
         Boss,
@@ -21,6 +22,17 @@ namespace VisualItemSpawner.Catalog
         None,
         Tameable,
         Wild
+    }
+
+    /// <summary>
+    /// Flags read from a creature prefab that decide its category.
+    /// </summary>
+    public struct CreatureSignals
+    {
+        public bool IsBoss;
+        public bool IsMonsterFaction;
+        public bool IsNpc;
+        public bool IsSpirit;
     }
 
     /// <summary>Display order, translation keys and English names for the creature categories.</summary>

@@ -597,13 +597,13 @@ namespace VisualItemSpawner.Multiplayer
                 SpawnResult status = new SpawnResult(result.Status, result.Delivered, result.Message);
                 bool applyFailed = false;
 
-                if (status.Status == SpawnStatus.Succeeded
+                if (status.Status == SpawnStatus.Ok
                     && approved != null
                     && approved.Destination == SpawnDestination.Inventory
                     && approved.Kind == SpawnKind.Item)
                 {
                     status = ApplyApprovedDelivery(result.RequestId, approved, result.Delivered);
-                    applyFailed = status.Status != SpawnStatus.Succeeded;
+                    applyFailed = status.Status != SpawnStatus.Ok;
                 }
 
                 // The acknowledgement carries the client's own result. If the server reported
@@ -641,7 +641,7 @@ namespace VisualItemSpawner.Multiplayer
 
             // The position is unused for inventory delivery, so zero is passed.
             SpawnResult applied = m_spawnService.Execute(copy, UnityEngine.Vector3.zero, inventory);
-            if (applied.Status != SpawnStatus.Succeeded)
+            if (applied.Status != SpawnStatus.Ok)
             {
                 LogWarning?.Invoke($"client delivery failed for {requestId}: {applied.Status} ({applied.Message})");
                 return applied;

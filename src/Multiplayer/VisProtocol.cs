@@ -91,7 +91,7 @@ namespace VisualItemSpawner.Multiplayer
 
         public static bool IsKnownStatus(byte value)
         {
-            return value <= 14;
+            return value <= (byte)SpawnStatus.NotSpawnable;
         }
     }
 }
