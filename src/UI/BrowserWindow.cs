@@ -208,7 +208,7 @@ namespace VisualItemSpawner.UI
             float x = (index % Columns) * CellSize;
             float y = (index / Columns) * CellSize;
             Button cell = AddButton(m_grid, Mark(label, selected), x + 2f, y + 2f, CellSize - 4f, CellSize - 4f, click);
-            RectTransform labelRect = cell.GetComponentInChildren<TextMeshProUGUI>().rectTransform;
+            RectTransform labelRect = cell.GetComponentInChildren<TextMeshProUGUI>(true).rectTransform;
             UiFactory.Anchor(labelRect, new Vector2(0.5f, 0f), new Vector2(0.5f, 0f), new Vector2(0f, 2f), new Vector2(CellSize - 8f, 32f));
             Image icon = UiFactory.CreatePanel("Icon", cell.transform, picture ?? m_sprites.PlaceholderIcon, Color.white);
             icon.type = Image.Type.Simple;
@@ -270,7 +270,9 @@ namespace VisualItemSpawner.UI
         protected void AddQuantityField(ref float y)
         {
             AddText(m_detail, "Quantity", 10f, y, 90f, 28f, 16f);
-            AddField(m_detail, "Quantity", m_quantityText, 100f, y, 120f, 28f, NumericInput.MaxTypedLength, text => m_quantityText = text);
+            TMP_InputField field = AddField(m_detail, "Quantity", m_quantityText, 100f, y, 120f, 28f, NumericInput.MaxTypedLength, text => m_quantityText = text);
+            // What depends on the quantity, such as the recipe's amounts, follows once the edit ends.
+            field.onEndEdit.AddListener(_ => Refresh());
             y += 34f;
         }
 
@@ -314,7 +316,7 @@ namespace VisualItemSpawner.UI
 
         private static void SetLabel(Button button, string label)
         {
-            button.GetComponentInChildren<TextMeshProUGUI>().text = label;
+            button.GetComponentInChildren<TextMeshProUGUI>(true).text = label;
         }
 
         private static void Clear(RectTransform parent)
@@ -361,7 +363,6 @@ namespace VisualItemSpawner.UI
             m_tabs = UiFactory.CreateRect("Tabs", panel.transform);
             UiFactory.Anchor(m_tabs, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(10f, -50f), new Vector2(PanelWidth - 20f, 0f));
 
-            UiFactory.CreateScrollView("Grid", panel.transform, out m_grid);
             m_searchRow = UiFactory.CreateRect("Search", panel.transform);
             AddField(m_searchRow, "Search", m_query, 0f, 0f, 440f, 30f, CatalogFilter.MaxQueryLength, text =>
             {
@@ -374,6 +375,7 @@ namespace VisualItemSpawner.UI
                 Refresh();
             });
 
+            UiFactory.CreateScrollView("Grid", panel.transform, out m_grid);
             m_detail = UiFactory.CreateRect("Detail", panel.transform);
             m_status = AddText(panel.rectTransform, m_statusText, 10f, PanelHeight - 34f, PanelWidth - 20f, 28f, 16f);
         }

@@ -43,7 +43,7 @@ public class Character : MonoBehaviour
     public bool IsDead() => m_health <= 0f;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public virtual bool TakeInput()
+    public bool TakeInput()
     {
         return true;
     }
@@ -90,7 +90,7 @@ public sealed class Player : Humanoid
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public override bool TakeInput()
+    public new bool TakeInput()
     {
         return true;
     }

@@ -644,6 +644,15 @@ namespace UnityEngine
             GameObject.Broadcast("LateUpdate");
             ZInput.EndFrame();
         }
+
+        /// <summary>Destroys every object, as quitting the game does.</summary>
+        public static void DestroyAll()
+        {
+            foreach (GameObject root in GameObject.Roots.ToArray())
+            {
+                Object.Destroy(root);
+            }
+        }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
