@@ -1,0 +1,53 @@
+using System;
+using System.IO;
+using System.Linq;
+using Host;
+
+namespace VisualItemSpawner.Tests
+{
+    /// <summary>A single-player session of the host with a configuration folder of its own, its log captured.</summary>
+    internal sealed class HostRun : IDisposable
+    {
+        private readonly StringWriter m_log = new StringWriter();
+        private readonly TextWriter m_console = Console.Out;
+
+        public HostRun(params (string File, string Text)[] configFiles)
+        {
+            ConfigDirectory = Directory.CreateTempSubdirectory().FullName;
+            foreach ((string file, string text) in configFiles)
+            {
+                File.WriteAllText(Path.Combine(ConfigDirectory, file), text);
+            }
+
+            Console.SetOut(m_log);
+            Session = new HostSession(new HostSettings { Config = ConfigDirectory });
+            Session.Start();
+            Session.Wait(0.2);
+        }
+
+        public HostSession Session { get; }
+
+        public string ConfigDirectory { get; }
+
+        public string Log => m_log.ToString();
+
+        public string ConfigFile => File.ReadAllText(Path.Combine(ConfigDirectory, "visualitemspawner.cfg"));
+
+        /// <summary>Runs the commands and returns what the last one printed.</summary>
+        public string Do(params string[] commands)
+        {
+            return commands.Select(Session.Execute).ToList().Last();
+        }
+
+        public int Cells(string screen)
+        {
+            return screen.Split('\n').Count(line => line.Contains("button") && line.Contains("<"));
+        }
+
+        public void Dispose()
+        {
+            Session.Dispose();
+            Console.SetOut(m_console);
+        }
+    }
+}
