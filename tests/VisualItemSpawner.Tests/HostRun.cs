@@ -39,9 +39,15 @@ namespace VisualItemSpawner.Tests
             return commands.Select(Session.Execute).ToList().Last();
         }
 
+        /// <summary>The labels of the buttons with a picture, which are the grid's cells.</summary>
+        public string[] CellNames(string screen)
+        {
+            return screen.Split('\n').Where(line => line.Contains("] button \"") && line.Contains("<")).Select(line => line.Split('"')[1]).ToArray();
+        }
+
         public int Cells(string screen)
         {
-            return screen.Split('\n').Count(line => line.Contains("button") && line.Contains("<"));
+            return CellNames(screen).Length;
         }
 
         public void Dispose()
