@@ -159,9 +159,14 @@ namespace VisualItemSpawner.UI
                 AddDetailText(ref y, "Group: " + CreatureBiomeInfo.DisplayName(creature.Group));
             }
 
-            if (creature.IsBoss || creature.IsTameable)
+            if (creature.IsBoss)
             {
-                AddDetailText(ref y, creature.IsBoss ? "Boss" : "Tameable");
+                AddDetailText(ref y, "Boss");
+            }
+
+            if (creature.IsTameable)
+            {
+                AddDetailText(ref y, "Tameable");
             }
 
             foreach (CreatureDropInfo drop in creature.Drops)

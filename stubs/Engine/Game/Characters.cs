@@ -20,7 +20,7 @@ public class Character : MonoBehaviour
     public enum Faction
     {
         Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, SeaMonsters, PlainsMonsters, Boss,
-        MistlandsMonsters, Dverger, AshlandsMonsters, TrainingDummy
+        MistlandsMonsters, Dverger, AshlandsMonsters
     }
 
     private void OnEnable() => s_characters.Add(this);

@@ -38,7 +38,6 @@ public sealed class ZPackage
     public byte[] GetArray() => m_stream.ToArray();
 
     public void Write(int value) => Append(() => m_writer.Write(value));
-    public void Write(long value) => Append(() => m_writer.Write(value));
     public void Write(float value) => Append(() => m_writer.Write(value));
     public void Write(bool value) => Append(() => m_writer.Write(value));
     public void Write(byte value) => Append(() => m_writer.Write(value));
@@ -51,7 +50,6 @@ public sealed class ZPackage
     });
 
     public int ReadInt() => Read(m_reader.ReadInt32);
-    public long ReadLong() => Read(m_reader.ReadInt64);
     public float ReadSingle() => Read(m_reader.ReadSingle);
     public bool ReadBool() => Read(m_reader.ReadBoolean);
     public byte ReadByte() => Read(m_reader.ReadByte);

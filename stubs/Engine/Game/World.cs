@@ -62,8 +62,6 @@ public sealed class Localization
         words[key] = text;
     }
 
-    public string GetSelectedLanguage() => m_language;
-
     public void SetLanguage(string language)
     {
         m_language = language;
@@ -93,8 +91,6 @@ public struct ZDOID : IEquatable<ZDOID>
     public long UserID { get; }
     public uint ID { get; }
 
-    public static ZDOID None => default;
-
     public bool Equals(ZDOID other) => UserID == other.UserID && ID == other.ID;
     public override bool Equals(object other) => other is ZDOID id && Equals(id);
     public override int GetHashCode() => HashCode.Combine(UserID, ID);
@@ -117,13 +113,9 @@ public sealed class ZDO
 
     public Vector3 GetPosition() => m_position;
 
-    public void SetPosition(Vector3 position) => m_position = position;
-
     public int GetPrefab() => m_prefab;
 
     public float GetFloat(int hash, float defaultValue = 0f) => m_floats.TryGetValue(hash, out float value) ? value : defaultValue;
-
-    public void Set(int hash, float value) => m_floats[hash] = value;
 }
 
 public static class ZDOVars

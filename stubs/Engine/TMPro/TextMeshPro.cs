@@ -41,7 +41,6 @@ namespace TMPro
         public TextMeshProUGUI textComponent { get; set; }
         public Graphic placeholder { get; set; }
         public int characterLimit { get; set; }
-        public ContentType contentType { get; set; }
 
         // Setting the text trims it to the limit and raises onValueChanged when it changes.
         public string text
@@ -68,12 +67,6 @@ namespace TMPro
 
                 onValueChanged.Invoke(next);
             }
-        }
-
-        public enum ContentType
-        {
-            Standard,
-            IntegerNumber
         }
     }
 

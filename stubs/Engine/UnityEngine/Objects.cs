@@ -89,11 +89,6 @@ namespace UnityEngine
             return Copy(original, null, position, rotation);
         }
 
-        public static T Instantiate<T>(T original) where T : Object
-        {
-            return Copy(original, null, null, null);
-        }
-
         private static T Copy<T>(T original, Transform parent, Vector3? position, Quaternion? rotation) where T : Object
         {
             GameObject source = original as GameObject ?? (original as Component)?.gameObject;
@@ -257,21 +252,11 @@ namespace UnityEngine
             return GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         }
 
-        public T GetComponentInChildren<T>()
-        {
-            return GetComponentInChildren<T>(false);
-        }
-
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             var found = new List<T>();
             Collect(found, includeInactive);
             return found.ToArray();
-        }
-
-        public T[] GetComponentsInChildren<T>()
-        {
-            return GetComponentsInChildren<T>(false);
         }
 
         private void Collect<T>(List<T> found, bool includeInactive)

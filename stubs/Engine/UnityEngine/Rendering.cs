@@ -25,11 +25,6 @@ namespace UnityEngine
             m_pixels = (Color32[])pixels.Clone();
         }
 
-        public Color32[] GetPixels32()
-        {
-            return (Color32[])m_pixels.Clone();
-        }
-
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
         {
         }

@@ -91,7 +91,6 @@ namespace UnityEngine.UI
     {
         public Sprite sprite { get; set; }
         public Type type { get; set; }
-        public bool preserveAspect { get; set; }
 
         public enum Type
         {

@@ -213,7 +213,6 @@ namespace UnityEngine
 
         public Vector3 center { get; set; }
         public Vector3 extents { get; set; }
-        public Vector3 size => extents * 2f;
 
         public void Encapsulate(Bounds other)
         {
@@ -248,11 +247,8 @@ namespace UnityEngine
     {
         public static double realtimeSinceStartupAsDouble { get; private set; }
 
-        public static float deltaTime { get; private set; }
-
         internal static void Advance(float seconds)
         {
-            deltaTime = seconds;
             realtimeSinceStartupAsDouble += seconds;
         }
     }
@@ -267,8 +263,6 @@ namespace UnityEngine
     public enum KeyCode
     {
         None = 0,
-        Escape = 27,
-        Space = 32,
         F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12
     }
 
