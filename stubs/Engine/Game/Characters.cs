@@ -19,8 +19,8 @@ public class Character : MonoBehaviour
 
     public enum Faction
     {
-        Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, SeaMonsters, PlainsMonsters, Boss,
-        MistlandsMonsters, Dverger, AshlandsMonsters
+        Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, SeaMonsters, PlainsMonsters,
+        MistlandsMonsters, AshlandsMonsters
     }
 
     private void OnEnable() => s_characters.Add(this);
