@@ -161,8 +161,6 @@ namespace UnityEngine
 
         public Transform transform { get; private set; }
 
-        public GameObject gameObject => this;
-
         public bool activeSelf => m_activeSelf;
 
         public bool activeInHierarchy => m_activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
