@@ -64,9 +64,9 @@ namespace VisualItemSpawner
             MigrateLegacyFiles();
 
             // The configuration window orders categories and entries alphabetically. An existing file keeps settings in a legacy section, so each one is rebound under a name that sorts into a clear group and nothing the player set is lost.
-            bool enabled = BindSetting("01 - General", "Enabled", true, "Enable this mod. Restart required.");
-            string toggleName = BindSetting("02 - Browser", "ToggleKey", "F6", "Client item browser hotkey. Restart required.");
-            string creatureName = BindSetting("02 - Browser", "CreatureToggleKey", "F7", "Client creature browser hotkey. Restart required.");
+            bool enabled = BindSetting("01 - General", "Enabled", true, "Enable this mod.");
+            string toggleName = BindSetting("02 - Browser", "ToggleKey", "F6", "Client item browser hotkey.");
+            string creatureName = BindSetting("02 - Browser", "CreatureToggleKey", "F7", "Client creature browser hotkey.");
 
             int maxQuantity = BindSetting("04 - Server spawning", "MaxQuantityPerRequest", 100, "Server maximum quantity per request, 1 to 1000.");
             bool allowInventory = BindSetting("04 - Server spawning", "AllowInventory", true, "Allow giving inventory items. Server authoritative.");
@@ -80,6 +80,16 @@ namespace VisualItemSpawner
             int maxCreatureLevel = BindSetting("04 - Server spawning", "MaxCreatureLevel", 10, "Server creature level ceiling, 1 to 50.");
             bool allowNonAdminCreatures = BindSetting("05 - Server permissions", "AllowNonAdminCreatures", false, "Allow non-admin players to spawn creatures. Default false.");
             int nonAdminMaxCreatureLevel = BindSetting("05 - Server permissions", "NonAdminMaxCreatureLevel", 1, "Non-admin level ceiling. Cannot exceed server maximum.");
+            string includedItems = BindSetting("03 - Catalog", "IncludedItemPrefabs", "", "Exact comma-separated prefab IDs that bypass NPC equipment exclusions. Does not bypass internal-data filtering or spawn permissions. Match client/server values.");
+            string excludedItems = BindSetting("03 - Catalog", "ExcludedItemPrefabs", "", "Exact comma-separated prefab IDs to exclude. Takes precedence over included IDs. Match client/server values.");
+            int maxCreaturesInArea = BindSetting("04 - Server spawning", "MaxCreaturesInArea", 20, "Maximum living non-player creatures within 50 metres of each spawn position, including the full batch. Counts wild, tamed, summoned, NPCs and bosses. Applies to admins too. 0 disables. Server authoritative.");
+            int requestsPerWindow = BindSetting("06 - Network", "RequestsPerWindow", 20, "Server requests allowed per player per rate-limit window, 1 to 200.");
+            float rateWindowSeconds = BindSetting("06 - Network", "RateWindowSeconds", 5f, "Server rate-limit window in seconds, 1 to 60.");
+            float helloRetrySeconds = BindSetting("06 - Network", "HandshakeRetrySeconds", 2f, "Client handshake retry interval in seconds, 1 to 10.");
+            float helloTimeoutSeconds = BindSetting("06 - Network", "HandshakeTimeoutSeconds", 15f, "Client time before showing missing-server-support warning, 5 to 120 seconds. Retries continue.");
+            // Saving writes the rebound sections and drops the removed legacy entries from the
+            // file.
+            Config.Save();
 
             // Key names parse case-insensitively. An unknown name falls back to the default key
             // rather than failing.
@@ -109,23 +119,20 @@ namespace VisualItemSpawner
             m_excludedIngredientNames = excludedIngredients;
             m_creaturesTamedByDefault = creaturesTamed;
             m_excludedCreatureNames = excludedCreatures;
-            m_includedItemPrefabs = BindSetting("03 - Catalog", "IncludedItemPrefabs", "", "Exact comma-separated prefab IDs that bypass NPC equipment exclusions. Does not bypass internal-data filtering or spawn permissions. Match client/server values.");
-            m_excludedItemPrefabs = BindSetting("03 - Catalog", "ExcludedItemPrefabs", "", "Exact comma-separated prefab IDs to exclude. Takes precedence over included IDs. Match client/server values.");
+            m_includedItemPrefabs = includedItems;
+            m_excludedItemPrefabs = excludedItems;
             m_maxCreatureLevel = Mathf.Clamp(maxCreatureLevel, 1, 50);
             // Only negative values are raised to 0, and 0 switches the area limit off. There is no
             // upper bound.
-            m_maxCreaturesInArea = Math.Max(0, BindSetting("04 - Server spawning", "MaxCreaturesInArea", 20, "Maximum living non-player creatures within 50 metres of each spawn position, including the full batch. Counts wild, tamed, summoned, NPCs and bosses. Applies to admins too. 0 disables. Server authoritative."));
+            m_maxCreaturesInArea = Math.Max(0, maxCreaturesInArea);
             m_allowNonAdminCreatures = allowNonAdminCreatures;
             // This must run after the creature level clamp above, for the same reason as the
             // quantity ceiling.
             m_nonAdminMaxCreatureLevel = Mathf.Clamp(nonAdminMaxCreatureLevel, 1, m_maxCreatureLevel);
-            m_requestsPerWindow = Mathf.Clamp(BindSetting("06 - Network", "RequestsPerWindow", 20, "Server requests allowed per player per rate-limit window, 1 to 200."), 1, 200);
-            m_rateWindowSeconds = Mathf.Clamp(BindSetting("06 - Network", "RateWindowSeconds", 5f, "Server rate-limit window in seconds, 1 to 60."), 1f, 60f);
-            m_helloRetrySeconds = Mathf.Clamp(BindSetting("06 - Network", "HandshakeRetrySeconds", 2f, "Client handshake retry interval in seconds, 1 to 10."), 1f, 10f);
-            m_helloTimeoutSeconds = Mathf.Clamp(BindSetting("06 - Network", "HandshakeTimeoutSeconds", 15f, "Client time before showing missing-server-support warning, 5 to 120 seconds. Retries continue."), 5f, 120f);
-            // Saving writes the rebound sections and drops the removed legacy entries from the
-            // file.
-            Config.Save();
+            m_requestsPerWindow = Mathf.Clamp(requestsPerWindow, 1, 200);
+            m_rateWindowSeconds = Mathf.Clamp(rateWindowSeconds, 1f, 60f);
+            m_helloRetrySeconds = Mathf.Clamp(helloRetrySeconds, 1f, 10f);
+            m_helloTimeoutSeconds = Mathf.Clamp(helloTimeoutSeconds, 5f, 120f);
             m_running = true;
             Logger.LogInfo($"Visual Item Spawner {PluginVersion} loaded (protocol {5}). Toggle key: {m_toggleKey}. Creature key: {m_creatureToggleKey}.");
         }
@@ -136,8 +143,6 @@ namespace VisualItemSpawner
             // The legacy entry is bound first only to read any existing value, which becomes the
             // default of the new entry.
             ConfigEntry<T> previous = Config.Bind(ConfigSection, key, fallback);
-            // The description already ends with "Restart required." in several callers, so those
-            // entries show it twice.
             ConfigEntry<T> entry = Config.Bind(section, key, previous.Value, description + " Restart required.");
             Config.Remove(new ConfigDefinition(ConfigSection, key));
             return entry.Value;
@@ -389,7 +394,7 @@ namespace VisualItemSpawner
 
             if (hasLocalPlayer && m_creatureBrowser == null)
             {
-                m_creatureImages = new CreatureImageProvider(m_creatureCatalog);
+                m_creatureImages = m_creatureImages ?? new CreatureImageProvider(m_creatureCatalog);
                 m_creatureBrowser = new CreatureBrowser(m_creatureCatalog, SpawnCreature, CanSpawnCreatures, Spawn, CanSpawnItems)
                 {
                     MaxQuantityPerRequest = m_network?.ServerMaxQuantity > 0 ? m_network.ServerMaxQuantity : m_creatureSpawnService.MaxQuantityPerRequest,
@@ -732,7 +737,8 @@ namespace VisualItemSpawner
 
         /// <summary>
         /// The available flag is not read. Limits are taken only when the server sends positive
-        /// values, and otherwise the browsers keep their current ones.
+        /// values, and otherwise the browsers and the spawn service keep their current ones. The
+        /// spawn service takes the maximum too, because approved deliveries run through it.
         /// </summary>
         private void ApplyServerLimits(bool available)
         {
@@ -740,6 +746,8 @@ namespace VisualItemSpawner
             {
                 return;
             }
+
+            m_spawnService.MaxQuantityPerRequest = m_network.ServerMaxQuantity > 0 ? m_network.ServerMaxQuantity : m_spawnService.MaxQuantityPerRequest;
 
             if (m_browser != null && m_network.ServerMaxQuantity > 0)
             {

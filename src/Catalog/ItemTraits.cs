@@ -388,9 +388,9 @@ namespace VisualItemSpawner.Catalog
             for (int i = 0; i < Ingredients.Count; i++)
             {
                 RecipeIngredient ingredient = Ingredients[i];
-                // This is ceiling division, so enough crafts are covered. For example making 5
-                // with output 2 and input 3 gives (15+1)/2 = 8.
-                int amount = (productionCount * ingredient.Amount + ResultAmount - 1) / ResultAmount;
+                // The number of crafts is rounded up, so enough crafts are covered. For example
+                // making 5 with output 2 and input 3 takes 3 crafts, so 9.
+                int amount = (productionCount + ResultAmount - 1) / ResultAmount * ingredient.Amount;
                 scaled.Add(new RecipeIngredient(ingredient.PrefabId, amount));
             }
             return scaled;

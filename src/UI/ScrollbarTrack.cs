@@ -48,7 +48,7 @@ namespace VisualItemSpawner.UI
                 return;
             }
 
-            float normalized = Mathf.Clamp01((local.y + track.rect.yMin) / height);
+            float normalized = Mathf.Clamp01((local.y - track.rect.yMin) / height);
             m_scroll.verticalNormalizedPosition = normalized;
             m_bar.value = normalized;
         }

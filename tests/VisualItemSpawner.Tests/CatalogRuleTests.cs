@@ -103,8 +103,8 @@ namespace VisualItemSpawner.Tests
             recipe.Ingredients.Add(new RecipeIngredient("Wood", 3));
             recipe.Ingredients.Add(new RecipeIngredient("Resin", 0));
             List<RecipeIngredient> scaled = recipe.ScaleFor(5);
-            Assert.Equal((8, 3), (scaled[0].Amount, scaled[1].Amount));
-            Assert.Equal(2, recipe.ScaleFor(0)[0].Amount);
+            Assert.Equal((9, 3), (scaled[0].Amount, scaled[1].Amount));
+            Assert.Equal(3, recipe.ScaleFor(0)[0].Amount);
 
             var book = new RecipeBook();
             book.AddRecipe("Thing", 1, new[] { new RecipeIngredient("Wood", 1) });

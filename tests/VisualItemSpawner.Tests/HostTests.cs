@@ -18,6 +18,8 @@ namespace VisualItemSpawner.Tests
             Assert.Contains("[04 - Server spawning]", config);
             Assert.Contains("MaxQuantityPerRequest = 50", config);
             Assert.DoesNotContain("[VisualItemSpawner]", config);
+            Assert.Contains("## Enable this mod. Restart required.\n", config);
+            Assert.DoesNotContain("Restart required. Restart required.", config);
             Assert.Contains("Harmony: 6 of 6 patches applied.", run.Log);
             Assert.Contains("Visual Item Spawner 1.0.1 loaded (protocol 5). Toggle key: F6. Creature key: F7.", run.Log);
             Assert.DoesNotContain("migrated", run.Log);
@@ -37,9 +39,12 @@ namespace VisualItemSpawner.Tests
         [Fact]
         public void DisabledPluginBindsItsSettingsAndStartsNothingElse()
         {
-            using var run = new HostRun(("visualitemspawner.cfg", "[01 - General]\nEnabled = false\n"));
+            using var run = new HostRun(("visualitemspawner.cfg", "[01 - General]\nEnabled = false\n[VisualItemSpawner]\nRequestsPerWindow = 40\n"));
             Assert.Contains("Visual Item Spawner is disabled in the configuration.", run.Log);
             Assert.Contains("CreatureToggleKey = F7", run.ConfigFile);
+            Assert.Contains("[06 - Network]", run.ConfigFile);
+            Assert.Contains("RequestsPerWindow = 40", run.ConfigFile);
+            Assert.DoesNotContain("[VisualItemSpawner]", run.ConfigFile);
             Assert.DoesNotContain("patches applied", run.Log);
             Assert.Equal("", run.Do("key F6", "screen"));
             Assert.Contains("Player.TakeInput True", run.Do("status"));

@@ -15,18 +15,21 @@ namespace VisualItemSpawner.Tests
         [Fact]
         public void ServerDecidesAndTheClientDelivers()
         {
-            using var server = new HostProcess("--server", "0", "--admin", "alice");
+            // The server allows a larger request than the client's own setting does.
+            string serverConfig = Directory.CreateTempSubdirectory().FullName;
+            File.WriteAllText(Path.Combine(serverConfig, "visualitemspawner.cfg"), "[04 - Server spawning]\nMaxQuantityPerRequest = 500\n");
+            using var server = new HostProcess("--server", "0", "--admin", "alice", "--config", serverConfig);
             string port = Regex.Match(server.WaitFor("listening on port "), "listening on port (\\d+)").Groups[1].Value;
             using var alice = new HostProcess("--connect", "127.0.0.1:" + port, "--name", "alice");
             Assert.Contains("items=True, creatures=True", alice.WaitFor("Server handshake confirmed: mod 1.0.1, admin=True"));
 
-            alice.Run("key F6", "type Search wood", "click Wood", "type Quantity 5", "click Give");
+            alice.Run("key F6", "type Search wood", "click Wood", "type Quantity 300", "click Give");
             alice.WaitFor("client delivered");
-            Assert.Contains("Wood x5 quality 1 (Wood)", alice.Run("inventory"));
-            Assert.Contains("text \"given 5 Wood\"", alice.Run("screen"));
-            server.WaitFor("spawn approved for alice (admin): Wood x5");
+            Assert.Equal(6, Regex.Matches(alice.Run("inventory"), "Wood x50 quality 1 \\(Wood\\)").Count);
+            Assert.Contains("text \"given 300 Wood\"", alice.Run("screen"));
+            server.WaitFor("spawn approved for alice (admin): Wood x300");
 
-            alice.Run("click Drop");
+            alice.Run("type Quantity 5", "click Drop");
             server.WaitFor("Wood x5 quality 1 variant 0 -> Ground");
             Assert.Contains("item Wood(Clone) x5 quality 1 at (-0.7, 31, 0)", server.Run("world"));
 
