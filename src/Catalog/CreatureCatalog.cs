@@ -172,7 +172,7 @@ namespace VisualItemSpawner.Catalog
                     continue;
                 }
 
-                if (IsExcluded(prefab.name) || IsExcluded(character.m_name))
+                if (IsExcluded(prefab.name) || IsExcluded(character.m_name) || IsExcluded(Localize(localization, character.m_name)))
                 {
                     LastExcludedCount++;
                     continue;
@@ -197,7 +197,7 @@ namespace VisualItemSpawner.Catalog
                 string id = prefab.name;
                 // Duplicate ids are recorded but still listed. FindPrefab then resolves the id to
                 // the last prefab seen.
-                if (!seen.Add(id))
+                if (!seen.Add(id) && !m_duplicateIds.Contains(id))
                 {
                     m_duplicateIds.Add(id);
                 }

@@ -19,7 +19,7 @@ namespace VisualItemSpawner.Images
         private readonly CreatureCatalog m_catalog;
         /// <summary>
         /// Keyed by creature id. Only successful renders are stored, so a failed id is rendered
-        /// again on every request and counted again each time.
+        /// again on every request, but counted once.
         /// </summary>
         private readonly Dictionary<string, Sprite> m_cache = new Dictionary<string, Sprite>();
         /// <summary>
@@ -27,6 +27,7 @@ namespace VisualItemSpawner.Images
         /// </summary>
         private readonly Dictionary<string, Texture2D> m_textures = new Dictionary<string, Texture2D>();
         private readonly List<string> m_failures = new List<string>();
+        private readonly HashSet<string> m_failedIds = new HashSet<string>();
         /// <summary>
         /// Rises once per render and is never reset, so each stage sits 64 units further along z
         /// than the one before.
@@ -110,6 +111,7 @@ namespace VisualItemSpawner.Images
         {
             Clear();
             m_failures.Clear();
+            m_failedIds.Clear();
             FailedCount = 0;
         }
 
@@ -314,6 +316,11 @@ namespace VisualItemSpawner.Images
 
         private void NoteFailure(string creatureId)
         {
+            if (!m_failedIds.Add(creatureId))
+            {
+                return;
+            }
+
             FailedCount++;
             // The name list is capped at 40 to bound the log line, but the count keeps rising past
             // that.

@@ -67,7 +67,7 @@ namespace VisualItemSpawner.Images
                 ItemEntry entry = items[i];
                 GameObject prefab = FindPrefab(entry.PrefabId);
                 Sprite[] icons = prefab?.GetComponent<ItemDrop>()?.m_itemData?.m_shared?.m_icons;
-                if (icons != null && icons.Length > 0)
+                if (icons != null && icons.Length > 0 && icons[0] != null)
                 {
                     withIcon++;
                     continue;

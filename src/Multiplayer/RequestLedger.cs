@@ -128,8 +128,8 @@ namespace VisualItemSpawner.Multiplayer
         }
 
         /// <summary>
-        /// Marks a completed request as acknowledged by the client, records the client's result
-        /// in place of the stored one and returns it.
+        /// Marks a completed request as acknowledged by the client and returns the result the
+        /// server recorded, which the client's result does not replace.
         /// </summary>
         public bool Acknowledge(string senderKey, string requestId, SpawnResult clientResult, double now, out SpawnResult recorded)
         {
@@ -140,10 +140,8 @@ namespace VisualItemSpawner.Multiplayer
                 return false;
             }
             entry.Acknowledged = true;
-            // The client's result replaces the server's, so later duplicate resends report what
-            // the client sent.
-            entry.Result = clientResult;
-            recorded = clientResult;
+            // Later duplicate resends report the server's own outcome, not what the client sent.
+            recorded = entry.Result;
             return true;
         }
 

@@ -516,8 +516,8 @@ namespace VisualItemSpawner.Multiplayer
                 }
 
                 SpawnResult applied;
-                // Records the client's own apply result for this request. The applied value is not
-                // used here.
+                // Marks the request acknowledged; the server's recorded result stays. The applied
+                // value is not used here.
                 m_ledger.Acknowledge(PeerKey(peer), requestId, result, Now(), out applied);
             }
             catch (Exception exception)

@@ -220,9 +220,15 @@ namespace VisualItemSpawner.Spawning
                 {
                     UnityEngine.Debug.LogError(
                         $"[VisualItemSpawner] the game refused {shared.m_name} in the inventory: {exception}");
-                    // Removes the item in case the add got partway before throwing.
+                    // Removes the item in case the add got partway before throwing. Stacks added
+                    // before it stay and are reported.
                     inventory.RemoveItem(clone);
-                    return SpawnResult.Failure(SpawnStatus.SpawnFailed, "the game rejected this item");
+                    if (delivered <= 0)
+                    {
+                        return SpawnResult.Failure(SpawnStatus.SpawnFailed, "the game rejected this item");
+                    }
+
+                    break;
                 }
 
                 delivered += stacks[i];

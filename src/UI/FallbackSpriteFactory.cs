@@ -76,8 +76,8 @@ namespace VisualItemSpawner.UI
                         // side; pixels outside that inner rounded rect draw the darker rim. E.g.
                         // width 64, border 24 leaves a 16-pixel inner span, so u*64 of 24..40 maps
                         // to 0..1.
-                        float innerU = Mathf.Clamp01((u * width - border) / (width - 2f * border));
-                        float innerV = Mathf.Clamp01((v * height - border) / (height - 2f * border));
+                        float innerU = (u * width - border) / (width - 2f * border);
+                        float innerV = (v * height - border) / (height - 2f * border);
                         // When border exceeds radius the inner corner radius would go negative;
                         // the 0.001 floor keeps the inner test a near-square rectangle instead.
                         float innerRadiusX = Mathf.Max(0.001f, (float)(radius - border) / width);

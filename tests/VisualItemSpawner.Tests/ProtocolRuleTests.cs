@@ -109,9 +109,9 @@ namespace VisualItemSpawner.Tests
             Assert.True(ledger.IsAwaitingAck("a", "r1", 2.0));
             Assert.False(ledger.IsAwaitingAck("a", "r1", 15.0));
             Assert.True(ledger.Acknowledge("a", "r1", SpawnResult.Failure(SpawnStatus.InventoryFull, "full"), 3.0, out SpawnResult recorded));
-            Assert.Equal(SpawnStatus.InventoryFull, recorded.Status);
+            Assert.Equal("approved", recorded.Message);
             Assert.False(ledger.IsAwaitingAck("a", "r1", 3.0));
-            Assert.Equal(SpawnStatus.InventoryFull, ledger.Begin("a", "r1", 4.0).Recorded.Status);
+            Assert.Equal("approved", ledger.Begin("a", "r1", 4.0).Recorded.Message);
         }
 
         [Fact]
