@@ -172,7 +172,8 @@ namespace VisualItemSpawner.Catalog
                     continue;
                 }
 
-                if (IsExcluded(prefab.name) || IsExcluded(character.m_name) || IsExcluded(Localize(localization, character.m_name)))
+                string displayName = Localize(localization, character.m_name);
+                if (IsExcluded(prefab.name) || IsExcluded(character.m_name) || IsExcluded(displayName))
                 {
                     LastExcludedCount++;
                     continue;
@@ -205,7 +206,7 @@ namespace VisualItemSpawner.Catalog
                 CreatureEntry entry = new CreatureEntry
                 {
                     Id = id,
-                    Name = Localize(localization, character.m_name),
+                    Name = displayName,
                     Faction = character.m_faction.ToString(),
                     Health = character.m_health,
                     IsBoss = character.m_boss,

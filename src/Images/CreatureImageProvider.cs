@@ -40,7 +40,7 @@ namespace VisualItemSpawner.Images
         }
 
         /// <summary>How many creatures could not be rendered on this pass.</summary>
-        public int FailedCount { get; private set; }
+        public int FailedCount => m_failedIds.Count;
 
         /// <summary>Renders and caches a creature, or returns the cached sprite. Null when not found.</summary>
         public Sprite GetImage(string creatureId)
@@ -112,7 +112,6 @@ namespace VisualItemSpawner.Images
             Clear();
             m_failures.Clear();
             m_failedIds.Clear();
-            FailedCount = 0;
         }
 
         /// <summary>How many creature pictures are missing for an English warning, or a confirmation when complete.</summary>
@@ -316,15 +315,9 @@ namespace VisualItemSpawner.Images
 
         private void NoteFailure(string creatureId)
         {
-            if (!m_failedIds.Add(creatureId))
-            {
-                return;
-            }
-
-            FailedCount++;
-            // The name list is capped at 40 to bound the log line, but the count keeps rising past
-            // that.
-            if (m_failures.Count < 40)
+            // Each id counts once. The name list is capped at 40 to bound the log line, but the
+            // count keeps rising past that.
+            if (m_failedIds.Add(creatureId) && m_failures.Count < 40)
             {
                 m_failures.Add(creatureId);
             }
