@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;

@@ -1,5 +1,3 @@
-using System;
-
 namespace VisualItemSpawner.Catalog
 {
     public static class ItemCategoryInfo

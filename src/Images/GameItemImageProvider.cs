@@ -1,6 +1,5 @@
 namespace VisualItemSpawner.Images
 {
-    using System;
     using System.Collections.Generic;
     using UnityEngine;
     using VisualItemSpawner.Catalog;
@@ -152,10 +151,6 @@ namespace VisualItemSpawner.Images
                 }
 
                 string name = prefab.name;
-                if (string.IsNullOrEmpty(name))
-                {
-                    name = prefab.name;
-                }
 
                 // When two prefabs share a name, the first one in m_items wins.
                 if (!string.IsNullOrEmpty(name) && !m_prefabs.ContainsKey(name))

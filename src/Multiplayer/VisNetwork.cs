@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using HarmonyLib;
 using UnityEngine;
 using VisualItemSpawner.Spawning;
 
@@ -302,15 +301,9 @@ namespace VisualItemSpawner.Multiplayer
                 m_registeredPeers.Add(peer.m_uid);
                 m_knownPeers[peer.m_uid] = peer;
                 m_peerKeys[peer.m_uid] = PeerKey(peer);
-                peer.m_rpc.Register<ZPackage>(
-                    VisProtocol.RpcClientHello,
-                    new Action<ZRpc, ZPackage>(OnClientHello));
-                peer.m_rpc.Register<ZPackage>(
-                    VisProtocol.RpcSpawnRequest,
-                    new Action<ZRpc, ZPackage>(OnSpawnRequest));
-                peer.m_rpc.Register<ZPackage>(
-                    VisProtocol.RpcClientAck,
-                    new Action<ZRpc, ZPackage>(OnClientAck));
+                peer.m_rpc.Register<ZPackage>(VisProtocol.RpcClientHello, OnClientHello);
+                peer.m_rpc.Register<ZPackage>(VisProtocol.RpcSpawnRequest, OnSpawnRequest);
+                peer.m_rpc.Register<ZPackage>(VisProtocol.RpcClientAck, OnClientAck);
             }
 
             // Departed uids are gathered first and removed afterwards, because removing from
@@ -358,12 +351,8 @@ namespace VisualItemSpawner.Multiplayer
                 ResetSession();
                 m_clientRpc = rpc;
                 m_handshake.Reset(Now());
-                rpc.Register<ZPackage>(
-                    VisProtocol.RpcServerWelcome,
-                    new Action<ZRpc, ZPackage>(OnServerWelcome));
-                rpc.Register<ZPackage>(
-                    VisProtocol.RpcSpawnResult,
-                    new Action<ZRpc, ZPackage>(OnSpawnResult));
+                rpc.Register<ZPackage>(VisProtocol.RpcServerWelcome, OnServerWelcome);
+                rpc.Register<ZPackage>(VisProtocol.RpcSpawnResult, OnSpawnResult);
             }
 
             // The timeout warning is logged only on the tick where the handshake goes from waiting
@@ -448,14 +437,13 @@ namespace VisualItemSpawner.Multiplayer
                 // limit and duplicate detection follow the client across uid changes.
                 string key = PeerKey(peer);
 
-                VisCodec.RequestMessage wire;
-                if (!VisCodec.TryDecodeRequest(pkg, out wire))
+                VisCodec.RequestMessage message;
+                if (!VisCodec.TryDecodeRequest(pkg, out message))
                 {
                     return;
                 }
 
                 LogInfo?.Invoke("Spawn request received from " + PeerLabel(peer) + ".");
-                VisCodec.RequestMessage message = wire;
                 double now = Now();
 
                 // The version is checked before the ledger records anything, so refused messages

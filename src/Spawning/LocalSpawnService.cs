@@ -69,7 +69,7 @@ namespace VisualItemSpawner.Spawning
         /// </summary>
         public SpawnResult Authorize(SpawnRequest request)
         {
-            SpawnResult prepared = Prepare(request, out ItemDrop.ItemData.SharedData shared);
+            SpawnResult prepared = Prepare(request, out _);
             if (prepared.Status != SpawnStatus.Ok)
             {
                 return prepared;

@@ -84,7 +84,6 @@ namespace VisualItemSpawner.UI
                         float innerRadiusY = Mathf.Max(0.001f, (float)(radius - border) / height);
                         if (!InsideRoundedRect(innerU, innerV, innerRadiusX, innerRadiusY))
                         {
-                            inside = 1f;
                             Color border_col = new Color(fill.r * 0.65f, fill.g * 0.62f, fill.b * 0.58f, fill.a);
                             pixels[y * width + x] = border_col;
                             continue;
