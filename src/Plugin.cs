@@ -16,8 +16,8 @@ namespace VisualItemSpawner
     [BepInPlugin(PluginGuid, "Visual Item Spawner", PluginVersion)]
     public sealed class Plugin : BaseUnityPlugin
     {
-        public const string PluginGuid = "visualitemspawner";
-        public const string PluginVersion = "1.0.1";
+        public const string PluginGuid = VisProtocol.ModGuid;
+        public const string PluginVersion = ModVersion.Value;
         private const string ConfigSection = "VisualItemSpawner";
 
         private Harmony m_harmony;
@@ -38,21 +38,21 @@ namespace VisualItemSpawner
         private bool m_running;
         private double m_lastCatalogCheck;
 
-        private int m_maxQuantity = 100;
+        private int m_maxQuantity = VisProtocol.DefaultMaxQuantityPerRequest;
         private bool m_allowInventory = true;
         private bool m_allowGround = true;
         private bool m_markAsCheated;
         private bool m_allowNonAdminItems;
-        private int m_nonAdminMaxQuantity = 20;
+        private int m_nonAdminMaxQuantity = VisProtocol.DefaultNonAdminMaxQuantityPerRequest;
         private string m_excludedIngredientNames = "";
         private bool m_creaturesTamedByDefault;
         private string m_excludedCreatureNames = "";
         private string m_includedItemPrefabs = "";
         private string m_excludedItemPrefabs = "";
-        private int m_maxCreatureLevel = 10;
-        private int m_maxCreaturesInArea = 20;
+        private int m_maxCreatureLevel = VisProtocol.DefaultMaxCreatureLevel;
+        private int m_maxCreaturesInArea = CreatureAreaLimit.DefaultMaximum;
         private bool m_allowNonAdminCreatures;
-        private int m_nonAdminMaxCreatureLevel = 1;
+        private int m_nonAdminMaxCreatureLevel = VisProtocol.DefaultNonAdminMaxCreatureLevel;
         private int m_requestsPerWindow = 20;
         private float m_rateWindowSeconds = 5f;
         private float m_helloRetrySeconds = 2f;
@@ -67,21 +67,21 @@ namespace VisualItemSpawner
             string toggleName = BindSetting("02 - Browser", "ToggleKey", "F6", "Client item browser hotkey.");
             string creatureName = BindSetting("02 - Browser", "CreatureToggleKey", "F7", "Client creature browser hotkey.");
 
-            int maxQuantity = BindSetting("04 - Server spawning", "MaxQuantityPerRequest", 100, "Server maximum quantity per request, 1 to 1000.");
+            int maxQuantity = BindSetting("04 - Server spawning", "MaxQuantityPerRequest", VisProtocol.DefaultMaxQuantityPerRequest, "Server maximum quantity per request, 1 to 1000.");
             bool allowInventory = BindSetting("04 - Server spawning", "AllowInventory", true, "Allow giving inventory items. Server authoritative.");
             bool allowGround = BindSetting("04 - Server spawning", "AllowGround", true, "Allow ground item drops. Server authoritative.");
             bool markAsCheated = BindSetting("04 - Server spawning", "MarkItemsAsCheated", false, "Mark delivered items as cheated. Set consistently on client and server.");
             bool allowNonAdminItems = BindSetting("05 - Server permissions", "AllowNonAdminItems", false, "Allow non-admin players to spawn items. Default false.");
-            int nonAdminMaxQuantity = BindSetting("05 - Server permissions", "NonAdminMaxQuantityPerRequest", 20, "Non-admin quantity ceiling. Cannot exceed server maximum.");
+            int nonAdminMaxQuantity = BindSetting("05 - Server permissions", "NonAdminMaxQuantityPerRequest", VisProtocol.DefaultNonAdminMaxQuantityPerRequest, "Non-admin quantity ceiling. Cannot exceed server maximum.");
             string excludedIngredients = BindSetting("02 - Browser", "ExcludedIngredientNames", "idol", "Client comma-separated ingredient name exclusions.");
             bool creaturesTamed = BindSetting("02 - Browser", "CreaturesTamedByDefault", false, "Client default for the tamed toggle.");
             string excludedCreatures = BindSetting("03 - Catalog", "ExcludedCreatureNames", "", "Comma-separated creature exclusions. Use matching client/server values.");
-            int maxCreatureLevel = BindSetting("04 - Server spawning", "MaxCreatureLevel", 10, "Server creature level ceiling, 1 to 50.");
+            int maxCreatureLevel = BindSetting("04 - Server spawning", "MaxCreatureLevel", VisProtocol.DefaultMaxCreatureLevel, "Server creature level ceiling, 1 to 50.");
             bool allowNonAdminCreatures = BindSetting("05 - Server permissions", "AllowNonAdminCreatures", false, "Allow non-admin players to spawn creatures. Default false.");
-            int nonAdminMaxCreatureLevel = BindSetting("05 - Server permissions", "NonAdminMaxCreatureLevel", 1, "Non-admin level ceiling. Cannot exceed server maximum.");
+            int nonAdminMaxCreatureLevel = BindSetting("05 - Server permissions", "NonAdminMaxCreatureLevel", VisProtocol.DefaultNonAdminMaxCreatureLevel, "Non-admin level ceiling. Cannot exceed server maximum.");
             string includedItems = BindSetting("03 - Catalog", "IncludedItemPrefabs", "", "Exact comma-separated prefab IDs that bypass NPC equipment exclusions. Does not bypass internal-data filtering or spawn permissions. Match client/server values.");
             string excludedItems = BindSetting("03 - Catalog", "ExcludedItemPrefabs", "", "Exact comma-separated prefab IDs to exclude. Takes precedence over included IDs. Match client/server values.");
-            int maxCreaturesInArea = BindSetting("04 - Server spawning", "MaxCreaturesInArea", 20, "Maximum living non-player creatures within 50 metres of each spawn position, including the full batch. Counts wild, tamed, summoned, NPCs and bosses. Applies to admins too. 0 disables. Server authoritative.");
+            int maxCreaturesInArea = BindSetting("04 - Server spawning", "MaxCreaturesInArea", CreatureAreaLimit.DefaultMaximum, "Maximum living non-player creatures within 50 metres of each spawn position, including the full batch. Counts wild, tamed, summoned, NPCs and bosses. Applies to admins too. 0 disables. Server authoritative.");
             int requestsPerWindow = BindSetting("06 - Network", "RequestsPerWindow", 20, "Server requests allowed per player per rate-limit window, 1 to 200.");
             float rateWindowSeconds = BindSetting("06 - Network", "RateWindowSeconds", 5f, "Server rate-limit window in seconds, 1 to 60.");
             float helloRetrySeconds = BindSetting("06 - Network", "HandshakeRetrySeconds", 2f, "Client handshake retry interval in seconds, 1 to 10.");
@@ -107,7 +107,7 @@ namespace VisualItemSpawner
             // Teardown unpatches only when at least one patch was applied.
             m_patched = applied > 0;
 
-            m_maxQuantity = Mathf.Clamp(maxQuantity, 1, 1000);
+            m_maxQuantity = Mathf.Clamp(maxQuantity, 1, VisProtocol.AbsoluteMaxQuantity);
             m_allowInventory = allowInventory;
             m_allowGround = allowGround;
             m_markAsCheated = markAsCheated;
@@ -120,7 +120,7 @@ namespace VisualItemSpawner
             m_excludedCreatureNames = excludedCreatures;
             m_includedItemPrefabs = includedItems;
             m_excludedItemPrefabs = excludedItems;
-            m_maxCreatureLevel = Mathf.Clamp(maxCreatureLevel, 1, 50);
+            m_maxCreatureLevel = Mathf.Clamp(maxCreatureLevel, VisProtocol.MinCreatureLevel, VisProtocol.AbsoluteMaxCreatureLevel);
             // Only negative values are raised to 0, and 0 switches the area limit off. There is no
             // upper bound.
             m_maxCreaturesInArea = Math.Max(0, maxCreaturesInArea);
@@ -133,7 +133,7 @@ namespace VisualItemSpawner
             m_helloRetrySeconds = Mathf.Clamp(helloRetrySeconds, 1f, 10f);
             m_helloTimeoutSeconds = Mathf.Clamp(helloTimeoutSeconds, 5f, 120f);
             m_running = true;
-            Logger.LogInfo($"Visual Item Spawner {PluginVersion} loaded (protocol {5}). Toggle key: {m_toggleKey}. Creature key: {m_creatureToggleKey}.");
+            Logger.LogInfo($"Visual Item Spawner {PluginVersion} loaded (protocol {VisProtocol.Version}). Toggle key: {m_toggleKey}. Creature key: {m_creatureToggleKey}.");
         }
 
         // Reads a value from the named section, falling back to the legacy setting section so existing player configurations carry over, then writes it under the new name and forgets the old one.
@@ -549,8 +549,7 @@ namespace VisualItemSpawner
                 MaxCreatureLevel = m_maxCreatureLevel,
                 MaxCreaturesInArea = m_maxCreaturesInArea
             };
-            // 15.0 is passed positionally to VisNetwork, and its meaning is defined there.
-            m_network = new VisNetwork(m_spawnService, m_creatureSpawnService, m_requestsPerWindow, m_rateWindowSeconds, 15.0)
+            m_network = new VisNetwork(m_spawnService, m_creatureSpawnService, m_requestsPerWindow, m_rateWindowSeconds, ackTimeoutSeconds: 15.0)
             {
                 ModVersion = PluginVersion,
                 HandshakeRetrySeconds = m_helloRetrySeconds,

@@ -610,11 +610,10 @@ namespace VisualItemSpawner.Catalog
             };
 
             /// <summary>
-            /// The array size must match s_names, and the indices used in Add follow s_names'
-            /// order.
+            /// The indices used in Add follow s_names' order.
             /// </summary>
-            private readonly int[] m_counts = new int[6];
-            private readonly List<string>[] m_samples = new List<string>[6];
+            private readonly int[] m_counts = new int[s_names.Length];
+            private readonly List<string>[] m_samples = new List<string>[s_names.Length];
 
             public void Add(in ItemTraits traits)
             {

@@ -9,37 +9,36 @@ namespace VisualItemSpawner.Catalog
 
             switch (traits.ItemType)
             {
-                case 3:
-                case 4:
-                case 14:
-                case 20:
-                case 22:
+                case ItemTypeValue.OneHandedWeapon:
+                case ItemTypeValue.Bow:
+                case ItemTypeValue.TwoHandedWeapon:
+                case ItemTypeValue.AttachAtgeir:
+                case ItemTypeValue.TwoHandedWeaponLeft:
                     return ItemCategory.Weapons;
-                case 5:
-                case 6:
-                case 7:
-                case 11:
-                case 12:
-                case 17:
-                case 24:
+                case ItemTypeValue.Shield:
+                case ItemTypeValue.Helmet:
+                case ItemTypeValue.Chest:
+                case ItemTypeValue.Legs:
+                case ItemTypeValue.Hands:
+                case ItemTypeValue.Shoulder:
+                case ItemTypeValue.Trinket:
                     return ItemCategory.Armor;
-                case 19:
+                case ItemTypeValue.Tool:
                     return ItemCategory.Tools;
-                case 21:
+                case ItemTypeValue.Fish:
                     return ItemCategory.Fish;
-                case 1:
+                case ItemTypeValue.Material:
                     return ItemCategory.Materials;
-                case 9:
-                case 23:
+                case ItemTypeValue.Ammo:
+                case ItemTypeValue.AmmoNonEquipable:
                     return ItemCategory.Ammo;
-                case 15:
-                case 18:
+                case ItemTypeValue.Torch:
+                case ItemTypeValue.Utility:
                     return ItemCategory.Utilities;
-                case 10:
+                case ItemTypeValue.Customization:
                     return ItemCategory.Furniture;
-                case 2:
-                    // Type 2 is split by edibility, so an inedible item of that type lands in
-                    // Consumables.
+                case ItemTypeValue.Consumable:
+                    // Consumables are split by edibility, so an inedible one lands in Consumables.
                     return traits.IsEdible ? ItemCategory.Food : ItemCategory.Consumables;
                 // Unmapped type numbers fall to Misc, which is still listed.
                 default:
@@ -84,13 +83,13 @@ namespace VisualItemSpawner.Catalog
         {
             switch (itemType)
             {
-                case 6: return ItemSubcategory.Head;
-                case 7: return ItemSubcategory.Chest;
-                case 11: return ItemSubcategory.Legs;
-                case 12: return ItemSubcategory.Hands;
-                case 17: return ItemSubcategory.Shoulder;
-                case 24: return ItemSubcategory.Trinket;
-                case 5: return ItemSubcategory.Shield;
+                case ItemTypeValue.Helmet: return ItemSubcategory.Head;
+                case ItemTypeValue.Chest: return ItemSubcategory.Chest;
+                case ItemTypeValue.Legs: return ItemSubcategory.Legs;
+                case ItemTypeValue.Hands: return ItemSubcategory.Hands;
+                case ItemTypeValue.Shoulder: return ItemSubcategory.Shoulder;
+                case ItemTypeValue.Trinket: return ItemSubcategory.Trinket;
+                case ItemTypeValue.Shield: return ItemSubcategory.Shield;
                 default: return ItemSubcategory.None;
             }
         }

@@ -17,10 +17,10 @@ namespace VisualItemSpawner.Multiplayer
         public bool AllowNonAdminCreatures { get; set; }
 
         /// <summary>The most of one item a non-admin may request at a time.</summary>
-        public int NonAdminMaxQuantityPerRequest { get; set; } = 20;
+        public int NonAdminMaxQuantityPerRequest { get; set; } = VisProtocol.DefaultNonAdminMaxQuantityPerRequest;
 
         /// <summary>The highest creature level a non-admin may request.</summary>
-        public int NonAdminMaxCreatureLevel { get; set; } = 1;
+        public int NonAdminMaxCreatureLevel { get; set; } = VisProtocol.DefaultNonAdminMaxCreatureLevel;
 
         /// <summary>
         /// Whether a player of the given privilege may be granted something of <paramref name="kind"/>.
@@ -75,9 +75,9 @@ namespace VisualItemSpawner.Multiplayer
                 nonAdmin = 1;
             }
 
-            if (nonAdmin > 1000)
+            if (nonAdmin > VisProtocol.AbsoluteMaxQuantity)
             {
-                nonAdmin = 1000;
+                nonAdmin = VisProtocol.AbsoluteMaxQuantity;
             }
 
             return Math.Min(admin, nonAdmin);
@@ -108,9 +108,9 @@ namespace VisualItemSpawner.Multiplayer
                 nonAdmin = 1;
             }
 
-            if (nonAdmin > 50)
+            if (nonAdmin > VisProtocol.AbsoluteMaxCreatureLevel)
             {
-                nonAdmin = 50;
+                nonAdmin = VisProtocol.AbsoluteMaxCreatureLevel;
             }
 
             return Math.Min(admin, nonAdmin);

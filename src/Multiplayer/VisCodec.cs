@@ -10,7 +10,7 @@ namespace VisualItemSpawner.Multiplayer
             var pkg = new ZPackage();
             // Protocol version is written first so readers can branch on it. All encoders write
             // the same number.
-            pkg.Write((int)5);
+            pkg.Write(VisProtocol.Version);
             pkg.Write(Clamp(modVersion, 32));
             return pkg;
         }
@@ -50,7 +50,7 @@ namespace VisualItemSpawner.Multiplayer
             bool allowCreatures)
         {
             var pkg = new ZPackage();
-            pkg.Write((int)5);
+            pkg.Write(VisProtocol.Version);
             pkg.Write(Clamp(modVersion, 32));
             pkg.Write(senderIsAdmin);
             pkg.Write(allowInventory);
@@ -83,7 +83,7 @@ namespace VisualItemSpawner.Multiplayer
                 // clamped just as the encoder clamps them.
                 message.MaxCreatureLevel = message.Version >= 3
                     ? VisProtocol.ClampCreatureLevel(pkg.ReadInt())
-                    : 10;
+                    : VisProtocol.DefaultMaxCreatureLevel;
                 // From v4 the two allow flags are present and the message is accepted as soon as
                 // they are read. Older packets lack the flags, so they leave them false and are
                 // accepted only with a positive quantity limit.
@@ -156,12 +156,12 @@ namespace VisualItemSpawner.Multiplayer
         public static ZPackage EncodeRequest(SpawnRequest request)
         {
             var pkg = new ZPackage();
-            pkg.Write((int)5);
+            pkg.Write(VisProtocol.Version);
             // The kind byte comes right after the version. TryDecodeRequest only reads it for v2
             // and later.
             pkg.Write((byte)request.Kind);
-            pkg.Write(Clamp(request.RequestId, 64));
-            pkg.Write(Clamp(request.PrefabId, 128));
+            pkg.Write(Clamp(request.RequestId, VisProtocol.MaxRequestIdLength));
+            pkg.Write(Clamp(request.PrefabId, VisProtocol.MaxPrefabIdLength));
             pkg.Write(request.Quantity);
             pkg.Write(request.Quality);
             pkg.Write(request.Variant);
@@ -185,8 +185,8 @@ namespace VisualItemSpawner.Multiplayer
                 var v = pkg.ReadInt();
                 message = new RequestMessage { Version = v };
                 if (v >= 2) message.Kind = (SpawnKind)pkg.ReadByte();
-                message.RequestId = ReadBounded(pkg, 64);
-                message.PrefabId = ReadBounded(pkg, 128);
+                message.RequestId = ReadBounded(pkg, VisProtocol.MaxRequestIdLength);
+                message.PrefabId = ReadBounded(pkg, VisProtocol.MaxPrefabIdLength);
                 message.Quantity = pkg.ReadInt();
                 message.Quality = pkg.ReadInt();
                 message.Variant = pkg.ReadInt();
@@ -198,7 +198,7 @@ namespace VisualItemSpawner.Multiplayer
                 }
                 message.Destination = destination;
                 message.Tamed = v >= 2 && pkg.ReadBool();
-                message.Level = v >= 3 ? VisProtocol.ClampCreatureLevel(pkg.ReadInt()) : 1;
+                message.Level = v >= 3 ? VisProtocol.ClampCreatureLevel(pkg.ReadInt()) : VisProtocol.MinCreatureLevel;
                 return true;
             }
             catch (Exception)
@@ -215,12 +215,12 @@ namespace VisualItemSpawner.Multiplayer
         public static ZPackage EncodeResult(string requestId, SpawnResult result, SpawnRequest approved)
         {
             var pkg = new ZPackage();
-            pkg.Write((int)5);
-            pkg.Write(Clamp(requestId, 64));
+            pkg.Write(VisProtocol.Version);
+            pkg.Write(Clamp(requestId, VisProtocol.MaxRequestIdLength));
             pkg.Write((byte)result.Status);
             pkg.Write(result.DeliveredQuantity);
-            pkg.Write(Clamp(result.Message, 200));
-            pkg.Write(Clamp(approved?.PrefabId ?? "", 128));
+            pkg.Write(Clamp(result.Message, VisProtocol.MaxMessageLength));
+            pkg.Write(Clamp(approved?.PrefabId ?? "", VisProtocol.MaxPrefabIdLength));
             pkg.Write(approved?.Quantity ?? 0);
             pkg.Write(approved?.Quality ?? 0);
             pkg.Write(approved?.Variant ?? 0);
@@ -237,11 +237,11 @@ namespace VisualItemSpawner.Multiplayer
                 message = new ResultMessage
                 {
                     Version = pkg.ReadInt(),
-                    RequestId = ReadBounded(pkg, 64),
+                    RequestId = ReadBounded(pkg, VisProtocol.MaxRequestIdLength),
                     Status = (SpawnStatus)pkg.ReadByte(),
                     Delivered = pkg.ReadInt(),
-                    Message = ReadBounded(pkg, 200),
-                    PrefabId = ReadBounded(pkg, 128),
+                    Message = ReadBounded(pkg, VisProtocol.MaxMessageLength),
+                    PrefabId = ReadBounded(pkg, VisProtocol.MaxPrefabIdLength),
                     Quantity = pkg.ReadInt(),
                     Quality = pkg.ReadInt(),
                     Variant = pkg.ReadInt()
@@ -269,11 +269,11 @@ namespace VisualItemSpawner.Multiplayer
         public static ZPackage EncodeAck(string requestId, SpawnResult result)
         {
             var pkg = new ZPackage();
-            pkg.Write((int)5);
-            pkg.Write(Clamp(requestId, 64));
+            pkg.Write(VisProtocol.Version);
+            pkg.Write(Clamp(requestId, VisProtocol.MaxRequestIdLength));
             pkg.Write((byte)result.Status);
             pkg.Write(result.DeliveredQuantity);
-            pkg.Write(Clamp(result.Message, 200));
+            pkg.Write(Clamp(result.Message, VisProtocol.MaxMessageLength));
             return pkg;
         }
 
@@ -290,10 +290,10 @@ namespace VisualItemSpawner.Multiplayer
             try
             {
                 var version = pkg.ReadInt();
-                requestId = ReadBounded(pkg, 64);
+                requestId = ReadBounded(pkg, VisProtocol.MaxRequestIdLength);
                 var status = (SpawnStatus)pkg.ReadByte();
                 var delivered = pkg.ReadInt();
-                var message = ReadBounded(pkg, 200);
+                var message = ReadBounded(pkg, VisProtocol.MaxMessageLength);
                 if (!VisProtocol.IsKnownStatus((byte)status))
                 {
                     return false;
@@ -315,7 +315,7 @@ namespace VisualItemSpawner.Multiplayer
             try
             {
                 var size = pkg.Size();
-                return size > 0 && size <= 512 && size >= minimumBytes;
+                return size > 0 && size <= VisProtocol.MaxPayloadBytes && size >= minimumBytes;
             }
             catch (Exception)
             {

@@ -50,7 +50,7 @@ namespace VisualItemSpawner.Multiplayer
         public SpawnAccessPolicy AccessPolicy { get; } = new SpawnAccessPolicy();
 
         /// <summary>Version string written into outgoing messages.</summary>
-        public string ModVersion { get; set; } = "1.0.1";
+        public string ModVersion { get; set; } = VisualItemSpawner.ModVersion.Value;
 
         public VisNetwork(
             LocalSpawnService spawnService,

@@ -15,8 +15,8 @@ namespace VisualItemSpawner.Spawning
             m_catalog = catalog ?? throw new ArgumentNullException(nameof(catalog));
         }
 
-        public int MaxQuantityPerRequest { get; set; } = 100;
-        public int MaxCreatureLevel { get; set; } = 10;
+        public int MaxQuantityPerRequest { get; set; } = VisProtocol.DefaultMaxQuantityPerRequest;
+        public int MaxCreatureLevel { get; set; } = VisProtocol.DefaultMaxCreatureLevel;
         public int MaxCreaturesInArea { get; set; } = CreatureAreaLimit.DefaultMaximum;
 
         public SpawnResult Execute(SpawnRequest request, Vector3 playerPosition, Vector3 forward)

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using VisualItemSpawner.Catalog;
+using VisualItemSpawner.Multiplayer;
 
 namespace VisualItemSpawner.Spawning
 {
@@ -14,7 +15,7 @@ namespace VisualItemSpawner.Spawning
             m_catalog = catalog ?? throw new ArgumentNullException(nameof(catalog));
         }
 
-        public int MaxQuantityPerRequest { get; set; } = 100;
+        public int MaxQuantityPerRequest { get; set; } = VisProtocol.DefaultMaxQuantityPerRequest;
         public bool AllowInventory { get; set; } = true;
         public bool AllowGround { get; set; } = true;
         public bool MarkItemsAsCheated { get; set; } = false;
