@@ -18,7 +18,7 @@ namespace VisualItemSpawner
     {
         public const string PluginGuid = VisProtocol.ModGuid;
         public const string PluginVersion = ModVersion.Value;
-        private const string ConfigSection = "VisualItemSpawner";
+        private const string LegacyConfigSection = "VisualItemSpawner";
 
         private Harmony m_harmony;
         private GameItemCatalog m_catalog;
@@ -141,9 +141,9 @@ namespace VisualItemSpawner
         {
             // The legacy entry is bound first only to read any existing value, which becomes the
             // default of the new entry.
-            ConfigEntry<T> previous = Config.Bind(ConfigSection, key, fallback);
+            ConfigEntry<T> previous = Config.Bind(LegacyConfigSection, key, fallback);
             ConfigEntry<T> entry = Config.Bind(section, key, previous.Value, description + " Restart required.");
-            Config.Remove(new ConfigDefinition(ConfigSection, key));
+            Config.Remove(new ConfigDefinition(LegacyConfigSection, key));
             return entry.Value;
         }
 

@@ -146,27 +146,27 @@ namespace VisualItemSpawner.Multiplayer
 
             // Works on a clone so that the generated id and later changes never touch the caller's
             // object.
-            SpawnRequest request2 = request.Clone();
-			if (string.IsNullOrEmpty(request2.RequestId))
-                request2.RequestId = Guid.NewGuid().ToString("N");
+            SpawnRequest copy = request.Clone();
+            if (string.IsNullOrEmpty(copy.RequestId))
+                copy.RequestId = Guid.NewGuid().ToString("N");
 
-            if (!SpawnRequestValidator.IsValidRequestId(request2.RequestId))
+            if (!SpawnRequestValidator.IsValidRequestId(copy.RequestId))
             {
-                Report(request2.RequestId, SpawnResult.Failure(SpawnStatus.SpawnFailed, "bad request id"), request2);
+                Report(copy.RequestId, SpawnResult.Failure(SpawnStatus.SpawnFailed, "bad request id"), copy);
                 return;
             }
 
             if (!IsClientSession)
             {
-                Report(request2.RequestId, ExecuteLocally(request2), request2);
+                Report(copy.RequestId, ExecuteLocally(copy), copy);
                 return;
             }
 
             // Registers the request before sending. A second Send with the same id is reported as
             // a duplicate instead of reaching the server twice.
-            if (!m_pending.TryBegin(ToPending(request2), Now()))
+            if (!m_pending.TryBegin(ToPending(copy), Now()))
             {
-                Report(request2.RequestId, SpawnResult.Failure(SpawnStatus.DuplicateRequest, "already pending"), request2);
+                Report(copy.RequestId, SpawnResult.Failure(SpawnStatus.DuplicateRequest, "already pending"), copy);
                 return;
             }
 
@@ -175,20 +175,20 @@ namespace VisualItemSpawner.Multiplayer
             {
                 // The request never left, so its pending slot is released. Otherwise it would
                 // later be reported as timed out.
-                m_pending.TryResolve(request2.RequestId, out _);
-                Report(request2.RequestId, SpawnResult.Failure(SpawnStatus.PlayerUnavailable, "no server"), request2);
+                m_pending.TryResolve(copy.RequestId, out _);
+                Report(copy.RequestId, SpawnResult.Failure(SpawnStatus.PlayerUnavailable, "no server"), copy);
                 return;
             }
 
             try
             {
-                LogInfo?.Invoke($"Sending spawn request {request2.RequestId}: {request2.PrefabId} x{request2.Quantity} -> {request2.Destination}.");
-                rpc.Invoke(VisProtocol.RpcSpawnRequest, new object[] { VisCodec.EncodeRequest(request2) });
+                LogInfo?.Invoke($"Sending spawn request {copy.RequestId}: {copy.PrefabId} x{copy.Quantity} -> {copy.Destination}.");
+                rpc.Invoke(VisProtocol.RpcSpawnRequest, new object[] { VisCodec.EncodeRequest(copy) });
             }
             catch (Exception exception)
             {
-                m_pending.TryResolve(request2.RequestId, out _);
-                Report(request2.RequestId, SpawnResult.Failure(SpawnStatus.PlayerUnavailable, exception.Message), request2);
+                m_pending.TryResolve(copy.RequestId, out _);
+                Report(copy.RequestId, SpawnResult.Failure(SpawnStatus.PlayerUnavailable, exception.Message), copy);
             }
         }
 
@@ -399,15 +399,15 @@ namespace VisualItemSpawner.Multiplayer
                 bool senderIsAdmin = VisProtocol.IsSupportedVersion(hello.Version) && IsAdmin(peer);
                 // For non-admins these flags mirror the access policy. Admins always get true.
                 // Inventory and ground delivery also require the spawn service to allow them.
-                bool nonAdmin = senderIsAdmin || AccessPolicy.AllowNonAdminItems;
-                bool nonAdminCreatures = senderIsAdmin || AccessPolicy.AllowNonAdminCreatures;
+                bool allowItems = senderIsAdmin || AccessPolicy.AllowNonAdminItems;
+                bool allowCreatures = senderIsAdmin || AccessPolicy.AllowNonAdminCreatures;
 
-                bool allowItems = senderIsAdmin
+                bool allowInventory = senderIsAdmin
                     ? m_spawnService.AllowInventory
-                    : (nonAdmin && m_spawnService.AllowInventory);
+                    : (allowItems && m_spawnService.AllowInventory);
                 bool allowGround = senderIsAdmin
                     ? m_spawnService.AllowGround
-                    : (nonAdmin && m_spawnService.AllowGround);
+                    : (allowItems && m_spawnService.AllowGround);
 
                 int maxQuantity = AccessPolicy.QuantityCap(senderIsAdmin, m_spawnService.MaxQuantityPerRequest);
                 int maxLevel = AccessPolicy.CreatureLevelCap(senderIsAdmin, m_creatureSpawnService.MaxCreatureLevel);
@@ -415,7 +415,7 @@ namespace VisualItemSpawner.Multiplayer
                 SendTo(
                     peer,
                     VisProtocol.RpcServerWelcome,
-                    VisCodec.EncodeWelcome(ModVersion, senderIsAdmin, allowItems, allowGround, maxQuantity, maxLevel, nonAdmin, nonAdminCreatures));
+                    VisCodec.EncodeWelcome(ModVersion, senderIsAdmin, allowInventory, allowGround, maxQuantity, maxLevel, allowItems, allowCreatures));
             }
             catch (Exception exception)
             {
@@ -582,22 +582,22 @@ namespace VisualItemSpawner.Multiplayer
                 // Items approved for the inventory are created here on the client,
                 // limited to the quantity the server reported as delivered.
                 SpawnRequest approved = ToRequest(pending);
-                SpawnResult status = new SpawnResult(result.Status, result.Delivered, result.Message);
+                SpawnResult clientResult = new SpawnResult(result.Status, result.Delivered, result.Message);
                 bool applyFailed = false;
 
-                if (status.Status == SpawnStatus.Ok
+                if (clientResult.Status == SpawnStatus.Ok
                     && approved != null
                     && approved.Destination == SpawnDestination.Inventory
                     && approved.Kind == SpawnKind.Item)
                 {
-                    status = ApplyApprovedDelivery(result.RequestId, approved, result.Delivered);
-                    applyFailed = status.Status != SpawnStatus.Ok;
+                    clientResult = ApplyApprovedDelivery(result.RequestId, approved, result.Delivered);
+                    applyFailed = clientResult.Status != SpawnStatus.Ok;
                 }
 
                 // The acknowledgement carries the client's own result. If the server reported
                 // success but local creation failed, the server learns of it.
-                Acknowledge(result.RequestId, status);
-                ReportOutcome(new SpawnOutcome(result.RequestId, status, approved) { ClientApplyFailed = applyFailed });
+                Acknowledge(result.RequestId, clientResult);
+                ReportOutcome(new SpawnOutcome(result.RequestId, clientResult, approved) { ClientApplyFailed = applyFailed });
             }
             catch (Exception exception)
             {

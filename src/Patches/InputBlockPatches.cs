@@ -84,13 +84,13 @@ namespace VisualItemSpawner.Patches
                         failures.Add(name + ": no such method in the installed game assembly");
                         continue;
                     }
-                    if (spec.Prefix == null && spec.Patch == null)
+                    if (spec.Prefix == null && spec.Postfix == null)
                     {
                         failures.Add(name + ": patch method missing");
                         continue;
                     }
                     var prefix = spec.Prefix == null ? null : new HarmonyMethod(spec.Prefix);
-                    var postfix = spec.Patch == null ? null : new HarmonyMethod(spec.Patch);
+                    var postfix = spec.Postfix == null ? null : new HarmonyMethod(spec.Postfix);
                     // Each target is patched on its own, so one failure leaves the others in
                     // place.
                     harmony.Patch(original, prefix, postfix);
@@ -209,14 +209,14 @@ namespace VisualItemSpawner.Patches
             public readonly string Method;
             public readonly Type[] Parameters;
             public readonly MethodInfo Prefix;
-            public readonly MethodInfo Patch;
+            public readonly MethodInfo Postfix;
 
-            public Target(Type owner, string method, Type[] parameters, MethodInfo patch, MethodInfo prefix = null)
+            public Target(Type owner, string method, Type[] parameters, MethodInfo postfix, MethodInfo prefix = null)
             {
                 Owner = owner;
                 Method = method;
                 Parameters = parameters;
-                Patch = patch;
+                Postfix = postfix;
                 Prefix = prefix;
             }
         }

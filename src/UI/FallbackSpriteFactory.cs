@@ -84,8 +84,8 @@ namespace VisualItemSpawner.UI
                         float innerRadiusY = Mathf.Max(0.001f, (float)(radius - border) / height);
                         if (!InsideRoundedRect(innerU, innerV, innerRadiusX, innerRadiusY))
                         {
-                            Color border_col = new Color(fill.r * 0.65f, fill.g * 0.62f, fill.b * 0.58f, fill.a);
-                            pixels[y * width + x] = border_col;
+                            Color rimColor = new Color(fill.r * 0.65f, fill.g * 0.62f, fill.b * 0.58f, fill.a);
+                            pixels[y * width + x] = rimColor;
                             continue;
                         }
                     }
@@ -147,8 +147,8 @@ namespace VisualItemSpawner.UI
                     }
                     float dx = x - cx;
                     float dy = y - cy;
-                    bool onglyph = (dx * dx + dy * dy) <= r * r;
-                    pixels[y * size + x] = onglyph ? stroke : glyph;
+                    bool onGlyph = (dx * dx + dy * dy) <= r * r;
+                    pixels[y * size + x] = onGlyph ? stroke : glyph;
                 }
             }
             texture.SetPixels32(pixels);
