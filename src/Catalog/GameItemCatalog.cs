@@ -383,7 +383,7 @@ namespace VisualItemSpawner.Catalog
             // recipes that could be read.
             m_recipes.Clear();
 
-            // 1. Crafting recipes from ObjectDB
+            // Crafting recipes from ObjectDB
             ObjectDB db = ObjectDB.instance;
             if (db != null && db.m_recipes != null)
             {
@@ -424,7 +424,7 @@ namespace VisualItemSpawner.Catalog
                     m_recipes.AddRecipe(resultPrefabId, recipe.m_amount, ingredients);
                 }
             }
-            // 2. Conversion recipes from the cooking stations and fermenters among the ZNetScene prefabs
+            // Conversion recipes from the cooking stations and fermenters among the ZNetScene prefabs
             ZNetScene scene = ZNetScene.instance;
             if (scene != null && scene.m_prefabs != null)
             {
@@ -433,7 +433,7 @@ namespace VisualItemSpawner.Catalog
                     GameObject obj = scene.m_prefabs[i];
                     if (obj == null) continue;
 
-                    // A. CookingStation recipes
+                    // CookingStation recipes
                     CookingStation cookingStation = obj.GetComponent<CookingStation>();
                     if (cookingStation != null && cookingStation.m_conversion != null)
                     {
@@ -454,7 +454,7 @@ namespace VisualItemSpawner.Catalog
                         }
                     }
 
-                    // B. Fermenter recipes
+                    // Fermenter recipes
                     Fermenter fermenter = obj.GetComponent<Fermenter>();
                     if (fermenter != null && fermenter.m_conversion != null)
                     {

@@ -34,7 +34,7 @@ namespace VisualItemSpawner.Spawning
     }
 
     /// <summary>
-    /// Pure stack accounting. Models Valheim's <c>Inventory</c>/<c>ItemData</c> stacking
+    /// Pure stack accounting. Models the game's <c>Inventory</c>/<c>ItemData</c> stacking
     /// enough to decide, before touching the game, whether a request fits and honors
     /// <c>MaxStackSize</c>. The caller converts between counts and actual item objects.
     /// </summary>
