@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using UnityEngine;
 
 namespace VisualItemSpawner.Catalog
@@ -222,7 +224,7 @@ namespace VisualItemSpawner.Catalog
             return policy;
         }
 
-        private static void Equipment(NpcItemPolicy policy, System.Collections.Generic.IEnumerable<GameObject> items, bool player)
+        private static void Equipment(NpcItemPolicy policy, IEnumerable<GameObject> items, bool player)
         {
             if (items == null)
             {
@@ -281,14 +283,14 @@ namespace VisualItemSpawner.Catalog
     /// <summary>Pure equipment whitelist/blacklist used by the item catalog.</summary>
     public sealed class NpcItemPolicy
     {
-        private readonly System.Collections.Generic.HashSet<string> m_npc = new System.Collections.Generic.HashSet<string>(System.StringComparer.Ordinal);
-        private readonly System.Collections.Generic.HashSet<string> m_player = new System.Collections.Generic.HashSet<string>(System.StringComparer.Ordinal);
+        private readonly HashSet<string> m_npc = new HashSet<string>(StringComparer.Ordinal);
+        private readonly HashSet<string> m_player = new HashSet<string>(StringComparer.Ordinal);
         /// <summary>
         /// The configured lists ignore case, but the scanned npc and player sets compare
         /// case-sensitively.
         /// </summary>
-        private readonly System.Collections.Generic.HashSet<string> m_include = new System.Collections.Generic.HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
-        private readonly System.Collections.Generic.HashSet<string> m_exclude = new System.Collections.Generic.HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
+        private readonly HashSet<string> m_include = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        private readonly HashSet<string> m_exclude = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         public NpcItemPolicy(string included = "", string excluded = "")
         {
@@ -339,7 +341,7 @@ namespace VisualItemSpawner.Catalog
             return "";
         }
 
-        private static void AddList(System.Collections.Generic.HashSet<string> target, string values)
+        private static void AddList(HashSet<string> target, string values)
         {
             // Values are a comma-separated list. Blank entries and surrounding spaces are dropped,
             // and null counts as empty.
@@ -373,17 +375,17 @@ namespace VisualItemSpawner.Catalog
         {
             ResultId = resultId ?? "";
             ResultAmount = resultAmount < 1 ? 1 : resultAmount;
-            Ingredients = new System.Collections.Generic.List<RecipeIngredient>();
+            Ingredients = new List<RecipeIngredient>();
         }
 
         public string ResultId { get; }
         public int ResultAmount { get; }
-        public System.Collections.Generic.List<RecipeIngredient> Ingredients { get; }
+        public List<RecipeIngredient> Ingredients { get; }
 
-        public System.Collections.Generic.List<RecipeIngredient> ScaleFor(int quantity)
+        public List<RecipeIngredient> ScaleFor(int quantity)
         {
-            System.Collections.Generic.List<RecipeIngredient> scaled =
-                new System.Collections.Generic.List<RecipeIngredient>(Ingredients.Count);
+            List<RecipeIngredient> scaled =
+                new List<RecipeIngredient>(Ingredients.Count);
             int productionCount = quantity < 1 ? 1 : quantity;
             for (int i = 0; i < Ingredients.Count; i++)
             {
@@ -400,8 +402,8 @@ namespace VisualItemSpawner.Catalog
     /// <summary>Catalog-owned crafting/building recipe index.</summary>
     public sealed class RecipeBook
     {
-        private readonly System.Collections.Generic.Dictionary<string, RecipeEntry> m_recipes =
-            new System.Collections.Generic.Dictionary<string, RecipeEntry>(System.StringComparer.Ordinal);
+        private readonly Dictionary<string, RecipeEntry> m_recipes =
+            new Dictionary<string, RecipeEntry>(StringComparer.Ordinal);
 
         public int Count { get { return m_recipes.Count; } }
 
@@ -410,7 +412,7 @@ namespace VisualItemSpawner.Catalog
             m_recipes.Clear();
         }
 
-        public void AddRecipe(string resultId, int resultAmount, System.Collections.Generic.IEnumerable<RecipeIngredient> ingredients)
+        public void AddRecipe(string resultId, int resultAmount, IEnumerable<RecipeIngredient> ingredients)
         {
             // The first recipe for a result wins, and later ones are ignored.
             if (string.IsNullOrEmpty(resultId) || m_recipes.ContainsKey(resultId))

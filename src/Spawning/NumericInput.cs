@@ -17,7 +17,7 @@ namespace VisualItemSpawner.Spawning
                 return fallback;
             }
 
-            string trimmed = (text ?? "").Trim();
+            string trimmed = text.Trim();
             if (trimmed.Length == 0 || trimmed.Length > MaxTypedLength)
             {
                 return fallback;

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using UnityEngine;
 
 namespace VisualItemSpawner.UI
@@ -13,8 +14,8 @@ namespace VisualItemSpawner.UI
         public Sprite PlaceholderIcon { get; private set; }
         public Sprite Star { get; private set; }
 
-        private readonly System.Collections.Generic.List<Texture2D> m_textures = new System.Collections.Generic.List<Texture2D>();
-        private readonly System.Collections.Generic.List<Sprite> m_sprites = new System.Collections.Generic.List<Sprite>();
+        private readonly List<Texture2D> m_textures = new List<Texture2D>();
+        private readonly List<Sprite> m_sprites = new List<Sprite>();
 
         public void EnsureBuilt()
         {
