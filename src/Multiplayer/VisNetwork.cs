@@ -402,12 +402,8 @@ namespace VisualItemSpawner.Multiplayer
                 bool allowItems = senderIsAdmin || AccessPolicy.AllowNonAdminItems;
                 bool allowCreatures = senderIsAdmin || AccessPolicy.AllowNonAdminCreatures;
 
-                bool allowInventory = senderIsAdmin
-                    ? m_spawnService.AllowInventory
-                    : (allowItems && m_spawnService.AllowInventory);
-                bool allowGround = senderIsAdmin
-                    ? m_spawnService.AllowGround
-                    : (allowItems && m_spawnService.AllowGround);
+                bool allowInventory = allowItems && m_spawnService.AllowInventory;
+                bool allowGround = allowItems && m_spawnService.AllowGround;
 
                 int maxQuantity = AccessPolicy.QuantityCap(senderIsAdmin, m_spawnService.MaxQuantityPerRequest);
                 int maxLevel = AccessPolicy.CreatureLevelCap(senderIsAdmin, m_creatureSpawnService.MaxCreatureLevel);
